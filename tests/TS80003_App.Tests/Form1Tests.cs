@@ -57,6 +57,7 @@ namespace TS80003_App.Tests
             dialog_timer?.Dispose();
             form?.Dispose();
             device.Kill();
+            File.Delete(port);
             File.Delete(flash_file);
         }
 
