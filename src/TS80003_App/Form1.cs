@@ -305,14 +305,13 @@ namespace TS80003_App
             }
             else
             {
-                ComPort.PortName = comboBox1.Text;
-
                 try
                 {
+                    ComPort.PortName = comboBox1.Text;
                     ComPort.Open();
                     richTextBox1.Text = comboBox1.Text + " is Open";
                 }
-                catch (IOException er)
+                catch (Exception er)
                 {
                     richTextBox1.Text = er.ToString();
                 }
@@ -341,12 +340,12 @@ namespace TS80003_App
         {
             if (read_mode_clicked == false)
             {
-                read_mode_clicked = true;
-
                 richTextBox1.Clear();
 
                 if (ComPort.IsOpen == true)
                 {
+                    read_mode_clicked = true;
+
                     byte[] buffer = new byte[2] { 0x00, 0x6C };
 
                     ComPort.Write(buffer, 0, buffer.Length);
@@ -433,6 +432,12 @@ namespace TS80003_App
             if (bootloader_mode == true)
             {
                 richTextBox1.Text = "Already in Bootloader mode";
+                return;
+            }
+
+            if (ComPort.IsOpen == false)
+            {
+                MessageBox.Show("UART is not connected");
                 return;
             }
 

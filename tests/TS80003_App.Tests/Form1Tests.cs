@@ -149,6 +149,8 @@ namespace TS80003_App.Tests
         [Fact]
         public void SelectPort_OpensThePortOnce()
         {
+            Click("buttonSelect"); // no port picked yet
+            Assert.StartsWith("System.ArgumentException", Get<RichTextBox>("richTextBox1").Text);
             OpenPort();
             Assert.Equal(port + " is Open", Get<RichTextBox>("richTextBox1").Text);
             Click("buttonSelect");
@@ -164,11 +166,22 @@ namespace TS80003_App.Tests
         }
 
         [Fact]
-        public void ReadMode_WithNoPortOpen_SaysUartIsNotConnected()
+        public void ReadModeAndReset_WithNoPortOpen_SayUartIsNotConnected()
         {
+            OpenPort();
+            Click("buttonClear"); // an earlier run left the board in its bootloader
+            form.Dispose();
+            form = new Form1();
+            form.Show();
+
             Click("buttonSend");
-            WaitForMessages(1);
-            Assert.Equal("UART is not connected", messages[0]);
+            Click("buttonClear");
+            WaitForMessages(2);
+            Assert.Equal(new[] { "UART is not connected", "UART is not connected" }, messages);
+
+            OpenPort();
+            Click("buttonSend"); // now asks the board
+            Assert.Equal("Bootloader mode", Get<RichTextBox>("richTextBox1").Text);
         }
 
         [Fact]
