@@ -492,13 +492,14 @@ namespace TS80003_App
                    Path.GetExtension(openFileDialog1.FileName) == ".BIN")
                 {
                     {
-                        // For binary format
-                        BinaryReader bin_read_1 = new BinaryReader(
-                          openFileDialog1.OpenFile(),
-                          Encoding.ASCII);
                         // Try to read binary formatted file
                         try
                         {
+                            // For binary format
+                            BinaryReader bin_read_1 = new BinaryReader(
+                              openFileDialog1.OpenFile(),
+                              Encoding.ASCII);
+
                             int i = 0;
 
                             int datay = (int)bin_read_1.BaseStream.Length;
@@ -510,6 +511,7 @@ namespace TS80003_App
                             }
 
                             data_all_real_length = 0;
+                            data_bin_open_ok = false;
 
                             // Fill buffer with 0xFF
                             for (int j = 0; j < (int)data_all.Length; j++)

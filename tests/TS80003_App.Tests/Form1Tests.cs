@@ -223,6 +223,21 @@ namespace TS80003_App.Tests
         }
 
         [Fact]
+        public void Program_AfterAFileTooShortToRead_AsksForTheImage()
+        {
+            OpenPort();
+            Click("buttonClear");
+            string bin = WriteFirmware(new byte[] { 1, 2, 3 }, 3);
+            SelectFirmware(bin);
+            File.WriteAllBytes(bin, new byte[100]); // shorter than the header
+            SelectFirmware(bin);
+            Click("buttonProgram");
+            WaitForMessages(2);
+            Assert.StartsWith("Error: Could not read file from disk.", messages[0]);
+            Assert.Equal("Please select the image file!", messages[1]);
+        }
+
+        [Fact]
         public void Program_OutsideBootloaderMode_AsksForReset()
         {
             OpenPort();
