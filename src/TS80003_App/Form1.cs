@@ -404,7 +404,8 @@ namespace TS80003_App
             {
                 ComPort.Write(buffer, 0, buffer.Length);
                 wait_for_rcv_date = true;
-                while (wait_for_rcv_date != false)
+                DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
+                while (wait_for_rcv_date != false && DateTime.UtcNow < rcv_deadline)
                 {
                     while (ComPort.BytesToRead > 0)
                     {
@@ -629,7 +630,8 @@ namespace TS80003_App
                     ComPort.Write(buff, 0, 5);
                     Thread.Sleep(20);
                     wait_for_rcv_date = true;
-                    while (wait_for_rcv_date != false)
+                    DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
+                    while (wait_for_rcv_date != false && DateTime.UtcNow < rcv_deadline)
                     {
                         while (ComPort.BytesToRead > 0)
                         {
@@ -662,7 +664,8 @@ namespace TS80003_App
                     ComPort.Write(buff, 0, 5);
                     Thread.Sleep(20);
                     wait_for_rcv_date = true;
-                    while (wait_for_rcv_date != false)
+                    DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
+                    while (wait_for_rcv_date != false && DateTime.UtcNow < rcv_deadline)
                     {
                         while (ComPort.BytesToRead > 0)
                         {
@@ -700,7 +703,8 @@ namespace TS80003_App
 
                     received_byte_idx = 0;
                     wait_for_rcv_date = true;
-                    while (wait_for_rcv_date != false)
+                    DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
+                    while (wait_for_rcv_date != false && DateTime.UtcNow < rcv_deadline)
                     {
                         while (ComPort.BytesToRead > 0)
                         {
@@ -762,7 +766,8 @@ namespace TS80003_App
 
                             received_byte_idx = 0;
                             wait_for_rcv_date = true;
-                            while (wait_for_rcv_date != false)
+                            DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
+                            while (wait_for_rcv_date != false && DateTime.UtcNow < rcv_deadline)
                             {
                                 while (ComPort.BytesToRead > 0)
                                 {
@@ -777,7 +782,8 @@ namespace TS80003_App
 
                             received_byte_idx = 0;
                             wait_for_rcv_date = true;
-                            while (wait_for_rcv_date != false)
+                            rcv_deadline = DateTime.UtcNow.AddSeconds(1);
+                            while (wait_for_rcv_date != false && DateTime.UtcNow < rcv_deadline)
                             {
                                 while (ComPort.BytesToRead > 0)
                                 {
@@ -830,7 +836,8 @@ namespace TS80003_App
 
                         Thread.Sleep(20);
                         wait_for_rcv_date = true;
-                        while (wait_for_rcv_date != false)
+                        DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
+                        while (wait_for_rcv_date != false && DateTime.UtcNow < rcv_deadline)
                         {
                             while (ComPort.BytesToRead > 0)
                             {

@@ -238,6 +238,18 @@ namespace TS80003_App.Tests
         }
 
         [Fact]
+        public void Program_WhenTheBoardStopsAnswering_GivesUp()
+        {
+            OpenPort();
+            Click("buttonClear");
+            SelectFirmware(WriteFirmware(new byte[] { 1, 2, 3 }, 3));
+            Process.Start("kill", "-STOP " + device.Id).WaitForExit(); // the board stops answering
+            Click("buttonProgram");
+            WaitForMessages(2);
+            Assert.Equal("Unable to unlock FLASH1", messages[0]);
+        }
+
+        [Fact]
         public void Program_OutsideBootloaderMode_AsksForReset()
         {
             OpenPort();
