@@ -898,6 +898,11 @@ namespace TS80003_App
 
                     progressBarFw.Value = 0;
 
+                    buttonPort.Enabled = true;
+                    buttonSelect.Enabled = true;
+                    buttonSend.Enabled = true;
+                    buttonClear.Enabled = true;
+                    buttonSelectFile.Enabled = true;
                     buttonProgram.Enabled = true;
 
                     return;

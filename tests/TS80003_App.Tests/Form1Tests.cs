@@ -259,7 +259,7 @@ namespace TS80003_App.Tests
         }
 
         [Fact]
-        public void Program_RefusedByTheBoard_ReportsDataCorruption()
+        public void Program_RefusedByTheBoard_ReportsDataCorruptionAndFreesTheButtons()
         {
             OpenPort();
             Click("buttonClear");
@@ -267,6 +267,8 @@ namespace TS80003_App.Tests
             Click("buttonProgram");
             WaitForMessages(2);
             Assert.Equal("Data corruption error detected during firmware program", messages[1]);
+            Assert.All(new[] { "buttonPort", "buttonSelect", "buttonSend", "buttonClear", "buttonSelectFile", "buttonProgram" },
+                button => Assert.True(Get<Button>(button).Enabled, button));
         }
     }
 
