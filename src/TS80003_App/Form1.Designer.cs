@@ -32,8 +32,8 @@ namespace TS80003_App
             this.buttonPort = new System.Windows.Forms.Button();
             this.comboBox1 = new System.Windows.Forms.ComboBox();
             this.buttonSelect = new System.Windows.Forms.Button();
-            this.buttonSend = new System.Windows.Forms.Button();
-            this.buttonClear = new System.Windows.Forms.Button();
+            this.buttonReadMode = new System.Windows.Forms.Button();
+            this.buttonReset = new System.Windows.Forms.Button();
             this.richTextBox1 = new System.Windows.Forms.RichTextBox();
             this.buttonSelectFile = new System.Windows.Forms.Button();
             this.richTextBox2 = new System.Windows.Forms.RichTextBox();
@@ -70,25 +70,25 @@ namespace TS80003_App
             this.buttonSelect.UseVisualStyleBackColor = true;
             this.buttonSelect.Click += new System.EventHandler(this.buttonSelect_Click);
             // 
-            // buttonSend
+            // buttonReadMode
             // 
-            this.buttonSend.Location = new System.Drawing.Point(31, 127);
-            this.buttonSend.Name = "buttonSend";
-            this.buttonSend.Size = new System.Drawing.Size(85, 23);
-            this.buttonSend.TabIndex = 3;
-            this.buttonSend.Text = "Read Mode";
-            this.buttonSend.UseVisualStyleBackColor = true;
-            this.buttonSend.Click += new System.EventHandler(this.buttonSend_Click);
+            this.buttonReadMode.Location = new System.Drawing.Point(31, 127);
+            this.buttonReadMode.Name = "buttonReadMode";
+            this.buttonReadMode.Size = new System.Drawing.Size(85, 23);
+            this.buttonReadMode.TabIndex = 3;
+            this.buttonReadMode.Text = "Read Mode";
+            this.buttonReadMode.UseVisualStyleBackColor = true;
+            this.buttonReadMode.Click += new System.EventHandler(this.buttonReadMode_Click);
             // 
-            // buttonClear
+            // buttonReset
             // 
-            this.buttonClear.Location = new System.Drawing.Point(31, 156);
-            this.buttonClear.Name = "buttonClear";
-            this.buttonClear.Size = new System.Drawing.Size(85, 23);
-            this.buttonClear.TabIndex = 4;
-            this.buttonClear.Text = "Reset";
-            this.buttonClear.UseVisualStyleBackColor = true;
-            this.buttonClear.Click += new System.EventHandler(this.buttonClear_Click);
+            this.buttonReset.Location = new System.Drawing.Point(31, 156);
+            this.buttonReset.Name = "buttonReset";
+            this.buttonReset.Size = new System.Drawing.Size(85, 23);
+            this.buttonReset.TabIndex = 4;
+            this.buttonReset.Text = "Reset";
+            this.buttonReset.UseVisualStyleBackColor = true;
+            this.buttonReset.Click += new System.EventHandler(this.buttonReset_Click);
             // 
             // richTextBox1
             // 
@@ -147,8 +147,8 @@ namespace TS80003_App
             this.Controls.Add(this.richTextBox2);
             this.Controls.Add(this.buttonSelectFile);
             this.Controls.Add(this.richTextBox1);
-            this.Controls.Add(this.buttonClear);
-            this.Controls.Add(this.buttonSend);
+            this.Controls.Add(this.buttonReset);
+            this.Controls.Add(this.buttonReadMode);
             this.Controls.Add(this.buttonSelect);
             this.Controls.Add(this.comboBox1);
             this.Controls.Add(this.buttonPort);
@@ -164,8 +164,8 @@ namespace TS80003_App
         private System.Windows.Forms.Button buttonPort;
         private System.Windows.Forms.ComboBox comboBox1;
         private System.Windows.Forms.Button buttonSelect;
-        private System.Windows.Forms.Button buttonSend;
-        private System.Windows.Forms.Button buttonClear;
+        private System.Windows.Forms.Button buttonReadMode;
+        private System.Windows.Forms.Button buttonReset;
         private System.Windows.Forms.RichTextBox richTextBox1;
         private System.Windows.Forms.Button buttonSelectFile;
         private System.Windows.Forms.RichTextBox richTextBox2;

@@ -336,7 +336,7 @@ namespace TS80003_App
             }
         }
 
-        private void buttonSend_Click(object sender, EventArgs e)
+        private void buttonReadMode_Click(object sender, EventArgs e)
         {
             if (read_mode_clicked == false)
             {
@@ -394,7 +394,7 @@ namespace TS80003_App
             }
         }
 
-        private void buttonSend_Click1(object sender, EventArgs e)
+        private void buttonSend_Click(object sender, EventArgs e)
         {
             byte[] buffer = StringToByteArray(richTextBox1.Text);
 
@@ -426,7 +426,7 @@ namespace TS80003_App
             return bytes;
         }
 
-        private void buttonClear_Click(object sender, EventArgs e)
+        private void buttonReset_Click(object sender, EventArgs e)
         {
             richTextBox1.Clear();
 
@@ -575,8 +575,8 @@ namespace TS80003_App
             {
                 buttonPort.Enabled = false;
                 buttonSelect.Enabled = false;
-                buttonSend.Enabled = false;
-                buttonClear.Enabled = false;
+                buttonReadMode.Enabled = false;
+                buttonReset.Enabled = false;
                 buttonSelectFile.Enabled = false;
                 buttonProgram.Enabled = false;
 
@@ -587,8 +587,8 @@ namespace TS80003_App
 
                     buttonPort.Enabled = true;
                     buttonSelect.Enabled = true;
-                    buttonSend.Enabled = true;
-                    buttonClear.Enabled = true;
+                    buttonReadMode.Enabled = true;
+                    buttonReset.Enabled = true;
                     buttonSelectFile.Enabled = true;
                     buttonProgram.Enabled = true;
 
@@ -900,8 +900,8 @@ namespace TS80003_App
 
                     buttonPort.Enabled = true;
                     buttonSelect.Enabled = true;
-                    buttonSend.Enabled = true;
-                    buttonClear.Enabled = true;
+                    buttonReadMode.Enabled = true;
+                    buttonReset.Enabled = true;
                     buttonSelectFile.Enabled = true;
                     buttonProgram.Enabled = true;
 
@@ -924,8 +924,8 @@ namespace TS80003_App
 
                     buttonPort.Enabled = true;
                     buttonSelect.Enabled = true;
-                    buttonSend.Enabled = true;
-                    buttonClear.Enabled = true;
+                    buttonReadMode.Enabled = true;
+                    buttonReset.Enabled = true;
                     buttonSelectFile.Enabled = true;
                     buttonProgram.Enabled = true;
                 }

@@ -161,7 +161,7 @@ namespace TS80003_App.Tests
         public void ReadMode_ReadsFirmwareModeFromTheBoard()
         {
             OpenPort();
-            Click("buttonSend");
+            Click("buttonReadMode");
             Assert.Equal("Firmware mode", Get<RichTextBox>("richTextBox1").Text);
         }
 
@@ -169,18 +169,18 @@ namespace TS80003_App.Tests
         public void ReadModeAndReset_WithNoPortOpen_SayUartIsNotConnected()
         {
             OpenPort();
-            Click("buttonClear"); // an earlier run left the board in its bootloader
+            Click("buttonReset"); // an earlier run left the board in its bootloader
             form.Dispose();
             form = new Form1();
             form.Show();
 
-            Click("buttonSend");
-            Click("buttonClear");
+            Click("buttonReadMode");
+            Click("buttonReset");
             WaitForMessages(2);
             Assert.Equal(new[] { "UART is not connected", "UART is not connected" }, messages);
 
             OpenPort();
-            Click("buttonSend"); // now asks the board
+            Click("buttonReadMode"); // now asks the board
             Assert.Equal("Bootloader mode", Get<RichTextBox>("richTextBox1").Text);
         }
 
@@ -188,11 +188,11 @@ namespace TS80003_App.Tests
         public void Reset_EntersBootloaderModeOnce()
         {
             OpenPort();
-            Click("buttonClear");
+            Click("buttonReset");
             Assert.Equal("In Bootloader mode now", Get<RichTextBox>("richTextBox1").Text);
-            Click("buttonClear");
+            Click("buttonReset");
             Assert.Equal("Already in Bootloader mode", Get<RichTextBox>("richTextBox1").Text);
-            Click("buttonSend"); // the board itself now says so
+            Click("buttonReadMode"); // the board itself now says so
             Assert.Equal("Bootloader mode", Get<RichTextBox>("richTextBox1").Text);
         }
 
@@ -213,7 +213,7 @@ namespace TS80003_App.Tests
         {
             byte[] image = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
             OpenPort();
-            Click("buttonClear");
+            Click("buttonReset");
             SelectFirmware(WriteFirmware(image, (uint)image.Length));
             Click("buttonProgram");
             WaitForMessages(1);
@@ -226,7 +226,7 @@ namespace TS80003_App.Tests
         public void Program_AfterAFileTooShortToRead_AsksForTheImage()
         {
             OpenPort();
-            Click("buttonClear");
+            Click("buttonReset");
             string bin = WriteFirmware(new byte[] { 1, 2, 3 }, 3);
             SelectFirmware(bin);
             File.WriteAllBytes(bin, new byte[100]); // shorter than the header
@@ -241,7 +241,7 @@ namespace TS80003_App.Tests
         public void Program_WhenTheBoardStopsAnswering_GivesUp()
         {
             OpenPort();
-            Click("buttonClear");
+            Click("buttonReset");
             SelectFirmware(WriteFirmware(new byte[] { 1, 2, 3 }, 3));
             Process.Start("kill", "-STOP " + device.Id).WaitForExit(); // the board stops answering
             Click("buttonProgram");
@@ -262,12 +262,12 @@ namespace TS80003_App.Tests
         public void Program_RefusedByTheBoard_ReportsDataCorruptionAndFreesTheButtons()
         {
             OpenPort();
-            Click("buttonClear");
+            Click("buttonReset");
             SelectFirmware(WriteFirmware(new byte[0], 61 * 1024)); // past the board's 60K flash
             Click("buttonProgram");
             WaitForMessages(2);
             Assert.Equal("Data corruption error detected during firmware program", messages[1]);
-            Assert.All(new[] { "buttonPort", "buttonSelect", "buttonSend", "buttonClear", "buttonSelectFile", "buttonProgram" },
+            Assert.All(new[] { "buttonPort", "buttonSelect", "buttonReadMode", "buttonReset", "buttonSelectFile", "buttonProgram" },
                 button => Assert.True(Get<Button>(button).Enabled, button));
         }
     }
