@@ -328,8 +328,8 @@ namespace TS80003_App
                 {
                     if (ComPort.BytesToRead > 0)
                     {
-                        byte idx = (byte)ComPort.ReadByte();
-                        richTextBox1.Text = idx.ToString();
+                        byte rcv_byte = (byte)ComPort.ReadByte();
+                        richTextBox1.Text = rcv_byte.ToString();
                     }
                 }
 
@@ -409,8 +409,8 @@ namespace TS80003_App
                 {
                     while (ComPort.BytesToRead > 0)
                     {
-                        byte idx = (byte)ComPort.ReadByte();
-                        richTextBox1.Text += idx.ToString("x2");
+                        byte rcv_byte = (byte)ComPort.ReadByte();
+                        richTextBox1.Text += rcv_byte.ToString("x2");
                         wait_for_rcv_date = false;
                     }
                 }
@@ -497,15 +497,15 @@ namespace TS80003_App
                         try
                         {
                             // For binary format
-                            BinaryReader bin_read_1 = new BinaryReader(
+                            BinaryReader bin_reader = new BinaryReader(
                               openFileDialog1.OpenFile(),
                               Encoding.ASCII);
 
                             int i = 0;
 
-                            int datay = (int)bin_read_1.BaseStream.Length;
+                            int file_length = (int)bin_reader.BaseStream.Length;
 
-                            if (datay > max_data_all_length)
+                            if (file_length > max_data_all_length)
                             {
                                 MessageBox.Show("the firmware bin file size > " + (max_data_all_length).ToString("d"));
                                 return;
@@ -523,7 +523,7 @@ namespace TS80003_App
                             //copy header
                             for (int j = 0; j < (int)data_header.Length; j++)
                             {
-                                data_header[j] = bin_read_1.ReadByte();
+                                data_header[j] = bin_reader.ReadByte();
                                 data_all_real_length++;
                             }
 
@@ -531,13 +531,13 @@ namespace TS80003_App
                             data_all_real_length += (int)_clsFwHeader.fw_image_length;
 
                             //copy image
-                            for (; i < datay - (int)(data_header.Length); i++)
+                            for (; i < file_length - (int)(data_header.Length); i++)
                             {
                                 // Get a byte from buffer
-                                data_all[i] = bin_read_1.ReadByte();
+                                data_all[i] = bin_reader.ReadByte();
                             }
 
-                            bin_read_1.Close();
+                            bin_reader.Close();
 
                             // Displays opened file name on TextBox
                             richTextBox2.Text = openFileDialog1.FileName.Substring(
@@ -619,7 +619,7 @@ namespace TS80003_App
                 uint data_id_fw = System.Convert.ToUInt32(0);
                 e.Result = new object[] { "success" };
 
-                byte[] rcv_buffer = new byte[20];
+                byte[] configure_buffer = new byte[20];
                 byte[] xbuf1 = new byte[16];
                 byte[] xbuf = new byte[48];
 
@@ -694,12 +694,12 @@ namespace TS80003_App
                 //FLASH_CONTROL_CONFIGURE
                 {
                     for (int i = 0; i < 16; i++)
-                        rcv_buffer[i] = _clsFwHeader.nonce[i];
-                    rcv_buffer[16] = (byte)((_clsFwHeader.fw_image_flags >> 24) & 0xFF);
-                    rcv_buffer[17] = (byte)((_clsFwHeader.fw_image_flags >> 16) & 0xFF);
-                    rcv_buffer[18] = (byte)((_clsFwHeader.fw_image_flags >> 8) & 0xFF);
-                    rcv_buffer[19] = (byte)((_clsFwHeader.fw_image_flags >> 0) & 0xFF);
-                    ComPort.Write(rcv_buffer, 0, 20);
+                        configure_buffer[i] = _clsFwHeader.nonce[i];
+                    configure_buffer[16] = (byte)((_clsFwHeader.fw_image_flags >> 24) & 0xFF);
+                    configure_buffer[17] = (byte)((_clsFwHeader.fw_image_flags >> 16) & 0xFF);
+                    configure_buffer[18] = (byte)((_clsFwHeader.fw_image_flags >> 8) & 0xFF);
+                    configure_buffer[19] = (byte)((_clsFwHeader.fw_image_flags >> 0) & 0xFF);
+                    ComPort.Write(configure_buffer, 0, 20);
 
                     received_byte_idx = 0;
                     wait_for_rcv_date = true;
@@ -732,13 +732,13 @@ namespace TS80003_App
 
                 //FLASH_CONTROL_PROGRAM
                 {
-                    int NDWRITE_256BiT = 130;
+                    int max_write_length = 130;
                     int bytes_may_get = 0;
-                    int copied_length_1 = 0;
+                    int copied_length = 0;
                     int n = (int)_clsFwHeader.fw_image_length;
                     int written_all = 0;
 
-                    byte[] buff = new byte[NDWRITE_256BiT + 5];
+                    byte[] buff = new byte[max_write_length + 5];
 
                     byte[] xbuf2 = new byte[3];
 
@@ -746,19 +746,19 @@ namespace TS80003_App
                     buff[1] = 0x20;
                     buff[2] = 0x00;
                     buff[3] = 0x00;
-                    buff[4] = (byte)NDWRITE_256BiT;
+                    buff[4] = (byte)max_write_length;
                     while (n > 0)
                     {
-                        if (n > NDWRITE_256BiT)
-                            bytes_may_get = NDWRITE_256BiT;
+                        if (n > max_write_length)
+                            bytes_may_get = max_write_length;
                         else
                         {
                             bytes_may_get = n;
                             buff[4] = (byte)bytes_may_get;
                         }
 
-                        Array.Copy(data_all, copied_length_1, buff, 5, bytes_may_get);
-                        copied_length_1 += bytes_may_get;
+                        Array.Copy(data_all, copied_length, buff, 5, bytes_may_get);
+                        copied_length += bytes_may_get;
                         if (bytes_may_get > 0)
                         {
                             //send cmd
@@ -819,7 +819,7 @@ namespace TS80003_App
                             written_all += bytes_may_get;
 
                             // Report progress
-                            (sender as BackgroundWorker).ReportProgress(copied_length_1, null);
+                            (sender as BackgroundWorker).ReportProgress(copied_length, null);
 
                             // Compute number of bytes remaining
                             n = n - bytes_may_get;
