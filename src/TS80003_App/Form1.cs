@@ -507,7 +507,7 @@ namespace TS80003_App
 
                             if (file_length > max_data_all_length)
                             {
-                                MessageBox.Show("the firmware bin file size > " + (max_data_all_length).ToString("d"));
+                                MessageBox.Show("the firmware bin file size > " + max_data_all_length.ToString("d"));
                                 return;
                             }
 
@@ -515,13 +515,13 @@ namespace TS80003_App
                             data_bin_open_ok = false;
 
                             // Fill buffer with 0xFF
-                            for (int j = 0; j < (int)data_all.Length; j++)
+                            for (int j = 0; j < data_all.Length; j++)
                             {
                                 data_all[j] = 0xFF;
                             }
 
                             //copy header
-                            for (int j = 0; j < (int)data_header.Length; j++)
+                            for (int j = 0; j < data_header.Length; j++)
                             {
                                 data_header[j] = bin_reader.ReadByte();
                                 data_all_real_length++;
@@ -531,7 +531,7 @@ namespace TS80003_App
                             data_all_real_length += (int)_clsFwHeader.fw_image_length;
 
                             //copy image
-                            for (; i < file_length - (int)(data_header.Length); i++)
+                            for (; i < file_length - data_header.Length; i++)
                             {
                                 // Get a byte from buffer
                                 data_all[i] = bin_reader.ReadByte();
@@ -616,7 +616,6 @@ namespace TS80003_App
         {
             try
             {
-                uint data_id_fw = System.Convert.ToUInt32(0);
                 e.Result = new object[] { "success" };
 
                 byte[] configure_buffer = new byte[20];
@@ -635,8 +634,7 @@ namespace TS80003_App
                     {
                         while (ComPort.BytesToRead > 0)
                         {
-                            byte tmp = (byte)ComPort.ReadByte();
-                            xbuf[received_byte_idx++] = tmp;
+                            xbuf[received_byte_idx++] = (byte)ComPort.ReadByte();
                             wait_for_rcv_date = false;
                         }
                     }
@@ -669,8 +667,7 @@ namespace TS80003_App
                     {
                         while (ComPort.BytesToRead > 0)
                         {
-                            byte tmp = (byte)ComPort.ReadByte();
-                            xbuf1[received_byte_idx++] = tmp;
+                            xbuf1[received_byte_idx++] = (byte)ComPort.ReadByte();
                             wait_for_rcv_date = false;
                         }
                     }
@@ -708,8 +705,7 @@ namespace TS80003_App
                     {
                         while (ComPort.BytesToRead > 0)
                         {
-                            byte tmp = (byte)ComPort.ReadByte();
-                            xbuf1[received_byte_idx++] = tmp;
+                            xbuf1[received_byte_idx++] = (byte)ComPort.ReadByte();
                             wait_for_rcv_date = false;
                         }
                     }
@@ -736,7 +732,6 @@ namespace TS80003_App
                     int bytes_may_get = 0;
                     int copied_length = 0;
                     int n = (int)_clsFwHeader.fw_image_length;
-                    int written_all = 0;
 
                     byte[] buff = new byte[max_write_length + 5];
 
@@ -771,8 +766,7 @@ namespace TS80003_App
                             {
                                 while (ComPort.BytesToRead > 0)
                                 {
-                                    byte tmp = (byte)ComPort.ReadByte();
-                                    xbuf2[received_byte_idx++] = tmp;
+                                    xbuf2[received_byte_idx++] = (byte)ComPort.ReadByte();
                                     wait_for_rcv_date = false;
                                 }
                             }
@@ -787,8 +781,7 @@ namespace TS80003_App
                             {
                                 while (ComPort.BytesToRead > 0)
                                 {
-                                    byte tmp = (byte)ComPort.ReadByte();
-                                    xbuf2[received_byte_idx++] = tmp;
+                                    xbuf2[received_byte_idx++] = (byte)ComPort.ReadByte();
                                     wait_for_rcv_date = false;
                                 }
                             }
@@ -816,15 +809,11 @@ namespace TS80003_App
 
                         //Write
                         {
-                            written_all += bytes_may_get;
-
                             // Report progress
                             (sender as BackgroundWorker).ReportProgress(copied_length, null);
 
                             // Compute number of bytes remaining
                             n = n - bytes_may_get;
-
-                            data_id_fw += (uint)bytes_may_get;
                         }
                     }
 
@@ -841,8 +830,7 @@ namespace TS80003_App
                         {
                             while (ComPort.BytesToRead > 0)
                             {
-                                byte tmp = (byte)ComPort.ReadByte();
-                                xbuf1[received_byte_idx++] = tmp;
+                                xbuf1[received_byte_idx++] = (byte)ComPort.ReadByte();
                                 wait_for_rcv_date = false;
                             }
                         }
@@ -908,7 +896,7 @@ namespace TS80003_App
                     return;
                 }
 
-                progressBarFw.Value = (int)data_all_real_length;
+                progressBarFw.Value = data_all_real_length;
 
                 System.Windows.Forms.MessageBox.Show("Firmware is programmed successfully!");
 
@@ -954,7 +942,6 @@ namespace TS80003_App
             int nl = 9;
 
             int i = 0;
-            int j = 0;
             byte[] buff = new byte[nl];
 
             buff[0] = 0x7F;
