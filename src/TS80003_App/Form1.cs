@@ -626,7 +626,7 @@ namespace TS80003_App
                 {
                     received_byte_idx = 0;
                     byte[] buff = new byte[5] { 0xA0, 0x10, 0x00, 0x00, 0x27 };
-                    ComPort.Write(buff, 0, 5);
+                    ComPort.Write(buff, 0, buff.Length);
                     Thread.Sleep(20);
                     wait_for_rcv_date = true;
                     DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
@@ -659,7 +659,7 @@ namespace TS80003_App
                 {
                     received_byte_idx = 0;
                     byte[] buff = new byte[5] { 0xA0, 0x12, 0x01, 0x00, 0x14 };
-                    ComPort.Write(buff, 0, 5);
+                    ComPort.Write(buff, 0, buff.Length);
                     Thread.Sleep(20);
                     wait_for_rcv_date = true;
                     DateTime rcv_deadline = DateTime.UtcNow.AddSeconds(1);
@@ -690,13 +690,13 @@ namespace TS80003_App
 
                 //FLASH_CONTROL_CONFIGURE
                 {
-                    for (int i = 0; i < 16; i++)
+                    for (int i = 0; i < _clsFwHeader.nonce.Length; i++)
                         configure_buffer[i] = _clsFwHeader.nonce[i];
                     configure_buffer[16] = (byte)((_clsFwHeader.fw_image_flags >> 24) & 0xFF);
                     configure_buffer[17] = (byte)((_clsFwHeader.fw_image_flags >> 16) & 0xFF);
                     configure_buffer[18] = (byte)((_clsFwHeader.fw_image_flags >> 8) & 0xFF);
                     configure_buffer[19] = (byte)((_clsFwHeader.fw_image_flags >> 0) & 0xFF);
-                    ComPort.Write(configure_buffer, 0, 20);
+                    ComPort.Write(configure_buffer, 0, configure_buffer.Length);
 
                     received_byte_idx = 0;
                     wait_for_rcv_date = true;
@@ -821,7 +821,7 @@ namespace TS80003_App
                     {
                         received_byte_idx = 0;
                         byte[] buff1 = new byte[5] { 0xA0, 0x21, 0x00, 0x00, 0x00 };
-                        ComPort.Write(buff1, 0, 5);
+                        ComPort.Write(buff1, 0, buff1.Length);
 
                         Thread.Sleep(20);
                         wait_for_rcv_date = true;
